@@ -1,0 +1,121 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace EventLogSetup.Tests
+{
+    /// <summary>
+    /// One test a command, through EventLogSetup.exe under mono. Mono's file event log cannot
+    /// set a log's maximum size, so the create commands exit non-zero after registering their
+    /// sources: these tests check what was registered, not that exit code.
+    /// </summary>
+    public class CommandTests
+    {
+        private const string HPCMLogName  = "IXVEVO Connection Manager";
+        private const string HPHKSLogName = "IXVEVO HotKey Support";
+
+        private static readonly string[] HPCMSources = { "HPConnectionManager", "hpMobile", "DBUpdate", "HPCMCustomerFeedback",
+            "hpCMSrv", "hpCMSetup", "hpCMSetupMFC", "HPCMDelayStart" };
+
+        private static readonly string[] HotkeySources = { "hpHotkeyMonitor", "GenericVideoRotation", "HPHKSInstallHelper",
+            "QlbController", "HPSysInfo", "HPCustomControls", "CaslHotKey" };
+
+        [Fact]
+        public void CreateAndDeleteHPCMSources()
+        {
+            using (Store store = new Store())
+            {
+                store.Run("CreateHPCMSources");
+                Assert.All(HPCMSources, s => Assert.True(store.Registered(HPCMLogName, s), s));
+
+                Assert.Equal(0, store.Run("DeleteHPCMSources"));
+                Assert.All(HPCMSources, s => Assert.False(store.Registered(HPCMLogName, s), s));
+            }
+        }
+
+        [Fact]
+        public void CreateAndDeleteHotkeySources()
+        {
+            using (Store store = new Store())
+            {
+                store.Run("CreateHotkeySources");
+                Assert.All(HotkeySources, s => Assert.True(store.Registered(HPHKSLogName, s), s));
+
+                Assert.Equal(0, store.Run("DeleteHotkeySources"));
+                Assert.All(HotkeySources, s => Assert.False(store.Registered(HPHKSLogName, s), s));
+            }
+        }
+
+        [Fact]
+        public void CreateDeletesASourceNamedLikeTheLogUnderAnotherLog()
+        {
+            using (Store store = new Store())
+            {
+                store.Run("Create", "TestLog", "OtherLog");
+                Assert.True(store.Registered("OtherLog", "TestLog"));
+
+                store.Run("Create", "TestSource", "TestLog");
+                Assert.True(store.Registered("TestLog", "TestSource"));
+                Assert.False(store.Registered("OtherLog", "TestLog"));
+            }
+        }
+
+        [Fact]
+        public void CreateExRegistersEachSource()
+        {
+            using (Store store = new Store())
+            {
+                store.Run("CreateEx", "TestLog", "Source1", "Source2", "Source3");
+                Assert.True(store.Registered("TestLog", "Source1"));
+                Assert.True(store.Registered("TestLog", "Source2"));
+                Assert.True(store.Registered("TestLog", "Source3"));
+            }
+        }
+
+        [Fact]
+        public void ReadSourceRegistersTheFileAndDeletesIt()
+        {
+            using (Store store = new Store())
+            {
+                string sFile = Path.Combine(store.Dir, "EventSource.xml");
+                File.WriteAllText(sFile, "<Source>\n  <Test-Log>SourceA</Test-Log>\n  <Other-Log>SourceB</Other-Log>\n</Source>\n");
+
+                store.Run("ReadSource", sFile);
+                Assert.True(store.Registered("Test Log", "SourceA"));
+                Assert.True(store.Registered("Other Log", "SourceB"));
+                Assert.False(File.Exists(sFile));
+            }
+        }
+
+        [Fact]
+        public void WritePutsTheEntryIntoTheSourcesLog()
+        {
+            using (Store store = new Store())
+            {
+                store.Run("Create", "TestSource", "TestLog");
+
+                Assert.Equal(0, store.Run("Write", "TestSource", "The event log entry"));
+                Assert.Equal(0, store.Run("Write", "TestSource"));
+
+                string[] entries = store.Entries("TestLog");
+                Assert.Equal(2, entries.Length);
+                Assert.All(entries, e => Assert.Contains("Source: TestSource", e));
+                Assert.Contains(entries, e => e.Contains("The event log entry"));
+                Assert.Contains(entries, e => e.Contains("Writing to event log."));
+            }
+        }
+
+        [Fact]
+        public void DeleteRemovesOnlyThatSource()
+        {
+            using (Store store = new Store())
+            {
+                store.Run("CreateEx", "TestLog", "Source1", "Source2");
+
+                Assert.Equal(0, store.Run("Delete", "Source1"));
+                Assert.False(store.Registered("TestLog", "Source1"));
+                Assert.True(store.Registered("TestLog", "Source2"));
+            }
+        }
+    }
+}

@@ -30,7 +30,7 @@ namespace EventLogSetup.Tests
         /// </summary>
         public int Run(out string sOutput, params string[] args)
         {
-            string sExe = Path.Combine(Path.GetDirectoryName(typeof(hpLog).Assembly.Location), "EventLogSetup.exe");
+            string sExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EventLogSetup.exe");
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + sExe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;

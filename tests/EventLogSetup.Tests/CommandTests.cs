@@ -117,5 +117,19 @@ namespace EventLogSetup.Tests
                 Assert.True(store.Registered("TestLog", "Source2"));
             }
         }
+
+        [Fact]
+        public void UsageForNoOrAnIncompleteCommand()
+        {
+            using (Store store = new Store())
+            {
+                string sOutput;
+                Assert.Equal(1, store.Run(out sOutput));
+                Assert.Contains("USAGE: EventLogSetup", sOutput);
+
+                Assert.Equal(255, store.Run(out sOutput, "Create", "OnlyASource"));
+                Assert.Contains("USAGE: EventLogSetup", sOutput);
+            }
+        }
     }
 }

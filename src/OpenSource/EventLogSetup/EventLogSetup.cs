@@ -57,6 +57,7 @@ namespace EventLogSetup
                     }
                     catch (Exception exc)
                     {
+                        Global.log.WriteLine(Level.Error, exc.Message);
                         iRetVal = -1;
                     }
                 }
@@ -86,6 +87,7 @@ namespace EventLogSetup
                     }
                     catch (Exception exc)
                     {
+                        Global.log.WriteLine(Level.Error, exc.Message);
                         iRetVal = -1;
                     }
                 }
@@ -104,6 +106,7 @@ namespace EventLogSetup
                     }
                     catch (Exception exc)
                     {
+                        Global.log.WriteLine(Level.Error, exc.Message);
                         iRetVal = -1;
                     }
 
@@ -122,6 +125,7 @@ namespace EventLogSetup
                     }
                     catch (Exception exc)
                     {
+                        Global.log.WriteLine(Level.Error, exc.Message);
                         iRetVal = -1;
                     }
 
@@ -145,6 +149,7 @@ namespace EventLogSetup
                     }
                     catch (Exception exc)
                     {
+                        Global.log.WriteLine(Level.Error, exc.Message);
                         iRetVal = -1;
                     }
                 }
@@ -171,6 +176,7 @@ namespace EventLogSetup
                     }
                     catch (Exception exc)
                     {
+                        Global.log.WriteLine(Level.Error, exc.Message);
                         iRetVal = -1;
                     }
                 }
@@ -232,6 +238,7 @@ namespace EventLogSetup
             }
             catch (Exception exc)
             {
+                Global.log.WriteLine(Level.Error, exc.Message);
                 iRetVal = -1;
             }
         }
@@ -274,6 +281,7 @@ namespace EventLogSetup
             }
             catch (Exception exc)
             {
+                Global.log.WriteLine(Level.Error, exc.Message);
                 iRetVal = -1;  // fail for now.
 
             }
@@ -297,6 +305,7 @@ namespace EventLogSetup
             }
             catch (Exception exc)
             {
+                Global.log.WriteLine(Level.Error, exc.Message);
                 iRetVal = -1;
             }
 

@@ -68,6 +68,7 @@ namespace EventLogSetup
                 + severity.ToString().PadRight(11) + "|"
                 + caller + "|"
                 + value;
+            Trace.WriteLine(sOut);
         }
     }
 

@@ -11,38 +11,20 @@ namespace EventLogSetup.Tests
     /// </summary>
     public class CommandTests
     {
-        private const string HPCMLogName  = "IXVEVO Connection Manager";
-        private const string HPHKSLogName = "IXVEVO HotKey Support";
-
-        private static readonly string[] HPCMSources = { "HPConnectionManager", "hpMobile", "DBUpdate", "HPCMCustomerFeedback",
-            "hpCMSrv", "hpCMSetup", "hpCMSetupMFC", "HPCMDelayStart" };
-
-        private static readonly string[] HotkeySources = { "hpHotkeyMonitor", "GenericVideoRotation", "HPHKSInstallHelper",
-            "QlbController", "HPSysInfo", "HPCustomControls", "CaslHotKey" };
-
-        [Fact]
-        public void CreateAndDeleteHPCMSources()
+        [Theory]
+        [InlineData("CreateHPCMSources", "DeleteHPCMSources", "IXVEVO Connection Manager", new[] { "HPConnectionManager", "hpMobile",
+            "DBUpdate", "HPCMCustomerFeedback", "hpCMSrv", "hpCMSetup", "hpCMSetupMFC", "HPCMDelayStart" })]
+        [InlineData("CreateHotkeySources", "DeleteHotkeySources", "IXVEVO HotKey Support", new[] { "hpHotkeyMonitor", "GenericVideoRotation",
+            "HPHKSInstallHelper", "QlbController", "HPSysInfo", "HPCustomControls", "CaslHotKey" })]
+        public void CreateAndDeleteTheProductSources(string sCreate, string sDelete, string sLogName, string[] sources)
         {
             using (Store store = new Store())
             {
-                store.Run("CreateHPCMSources");
-                Assert.All(HPCMSources, s => Assert.True(store.Registered(HPCMLogName, s), s));
+                store.Run(sCreate);
+                Assert.All(sources, s => Assert.True(store.Registered(sLogName, s), s));
 
-                Assert.Equal(0, store.Run("DeleteHPCMSources"));
-                Assert.All(HPCMSources, s => Assert.False(store.Registered(HPCMLogName, s), s));
-            }
-        }
-
-        [Fact]
-        public void CreateAndDeleteHotkeySources()
-        {
-            using (Store store = new Store())
-            {
-                store.Run("CreateHotkeySources");
-                Assert.All(HotkeySources, s => Assert.True(store.Registered(HPHKSLogName, s), s));
-
-                Assert.Equal(0, store.Run("DeleteHotkeySources"));
-                Assert.All(HotkeySources, s => Assert.False(store.Registered(HPHKSLogName, s), s));
+                Assert.Equal(0, store.Run(sDelete));
+                Assert.All(sources, s => Assert.False(store.Registered(sLogName, s), s));
             }
         }
 

@@ -7,7 +7,8 @@ namespace EventLogSetup.Tests
     /// <summary>
     /// One test a command, through EventLogSetup.exe under mono. Mono's file event log cannot
     /// set a log's maximum size, so the create commands exit non-zero after registering their
-    /// sources: these tests check what was registered, not that exit code.
+    /// sources: these tests check what was registered, and that exit code only where it tells a
+    /// failure that the host's limit does not cause.
     /// </summary>
     public class CommandTests
     {
@@ -97,6 +98,8 @@ namespace EventLogSetup.Tests
                 Assert.Equal(0, store.Run("Delete", "Source1"));
                 Assert.False(store.Registered("TestLog", "Source1"));
                 Assert.True(store.Registered("TestLog", "Source2"));
+
+                Assert.Equal(255, store.Run("Delete", "Source1"));
             }
         }
 

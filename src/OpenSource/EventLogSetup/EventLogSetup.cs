@@ -240,6 +240,7 @@ namespace EventLogSetup
             {
                 Global.log.WriteLine(Level.Error, exc.Message);
                 iRetVal = -1;
+                Environment.Exit(iRetVal);
             }
         }
 

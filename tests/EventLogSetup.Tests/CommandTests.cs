@@ -52,6 +52,10 @@ namespace EventLogSetup.Tests
                 Assert.True(store.Registered("TestLog", "Source1"));
                 Assert.True(store.Registered("TestLog", "Source2"));
                 Assert.True(store.Registered("TestLog", "Source3"));
+
+                // Named in another case, the log is found but its size is not set: only the empty source fails.
+                Assert.Equal(255, store.Run("CreateEx", "testlog", "", "Source4"));
+                Assert.True(store.Registered("TestLog", "Source4"));
             }
         }
 

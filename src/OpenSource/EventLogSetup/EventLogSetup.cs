@@ -165,7 +165,7 @@ namespace EventLogSetup
                             for (int i = 3; i < sCmdLine.Length; i++)
                             {
                                 sLogSource = sCmdLine[i];
-                                iRetVal = CreateEventSourceEx(sLogSource, sLogName);
+                                iRetVal += CreateEventSourceEx(sLogSource, sLogName);
                             }
                         }
                         else

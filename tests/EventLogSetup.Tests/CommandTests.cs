@@ -71,6 +71,11 @@ namespace EventLogSetup.Tests
                 Assert.True(store.Registered("Test Log", "SourceA"));
                 Assert.True(store.Registered("Other Log", "SourceB"));
                 Assert.False(File.Exists(sFile));
+
+                // "Other Logs" shares its first eight characters with "Other Log", so SourceC fails.
+                File.WriteAllText(sFile, "<Source>\n  <Other-Logs>SourceC</Other-Logs>\n</Source>\n");
+                Assert.Equal(255, store.Run("ReadSource", sFile));
+                Assert.False(store.Registered("Other Logs", "SourceC"));
             }
         }
 

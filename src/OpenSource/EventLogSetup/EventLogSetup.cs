@@ -65,11 +65,11 @@ namespace EventLogSetup
                 {
                     if ( sCmdLine.Length > 2 && sCmdLine[2].Length > 0)
                     {
-                        ReadEventSource( sCmdLine[2]);
+                        iRetVal = ReadEventSource( sCmdLine[2]);
                     }
                     else
                     {
-                        ReadEventSource(null);
+                        iRetVal = ReadEventSource(null);
                     }
                 }
                 else if (sCmdLine.Length > 1 && sCmdLine[1].ToLowerInvariant() == "deletehpcmsources")
@@ -356,8 +356,9 @@ namespace EventLogSetup
         /// "%windir%\\EventSource.xml" by default.  Then create new event sources
         /// with the contents and delete the file.
         /// </summary>
-        public static void ReadEventSource(string sxmlFile)
+        public static int ReadEventSource(string sxmlFile)
         {
+            int iRetVal = 0;
             string sLogName = null;
             string sElement = null;
             string sEventSource = null;
@@ -396,7 +397,7 @@ namespace EventLogSetup
 
                         if (sLogName != null && sElement != null)
                         {
-                            CreateEventSourceEx(sElement, sLogName);
+                            iRetVal += CreateEventSourceEx(sElement, sLogName);
                         }
                         break;
                     case XmlNodeType.EndElement:
@@ -407,6 +408,8 @@ namespace EventLogSetup
             reader.Close();
 
             File.Delete(@sEventSource);
+
+            return iRetVal;
         }
         private static void DisplayUsage()
         {

@@ -200,7 +200,7 @@ namespace EventLogSetup
 
                         if (sCmdLine.Length > 3 && sCmdLine[3] != null && sCmdLine[3].Length > 0)
                         {
-                            log.WriteEntry(((string)sCmdLine[3]), entryType);
+                            log.WriteEntry(sCmdLine[3], entryType);
                         }
                         else
                         {
@@ -377,7 +377,7 @@ namespace EventLogSetup
             xmlDoc.XmlResolver = null;
             xmlDoc.Load(sEventSource);
 
-            XmlTextReader reader = new XmlTextReader(@sEventSource);
+            XmlTextReader reader = new XmlTextReader(sEventSource);
             reader.DtdProcessing = DtdProcessing.Ignore;
             while (reader.Read())
             {
@@ -407,7 +407,7 @@ namespace EventLogSetup
 
             reader.Close();
 
-            File.Delete(@sEventSource);
+            File.Delete(sEventSource);
 
             return iRetVal;
         }

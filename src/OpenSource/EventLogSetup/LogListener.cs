@@ -362,8 +362,6 @@ namespace EventLogSetup
                 {
                     Object policyValue = null;
                     policyValue = tKey.GetValue(sLogSizePolicyName);
-                    Type tpf = policyValue.GetType();
- 
                     if (policyValue != null && policyValue.GetType() == typeof(int))
                     {
                         int iMaxLogSize = (int)policyValue;

@@ -329,23 +329,23 @@ namespace EventLogSetup
 
         public static string FormatElement(string sElement)
         {
-            string EventSource = null;
+            string sLogName = null;
 
             if (sElement != "" && sElement != "Source")
             {
-                EventSource = sElement.Replace("-", " ");
+                sLogName = sElement.Replace("-", " ");
             }
 
-            return EventSource;
+            return sLogName;
         }
 
         // A source named like the log but registered under another log
         //   blocks creating the log, so delete that source.
         public static void CheckLogNameEntry(string sLogName)
         {
-            string sLogNameWithDot = EventLog.LogNameFromSourceName(sLogName, ".");
+            string sSourceLogName = EventLog.LogNameFromSourceName(sLogName, ".");
 
-            if (!string.IsNullOrEmpty(sLogNameWithDot) && sLogNameWithDot.ToLowerInvariant() != sLogName.ToLowerInvariant())
+            if (!string.IsNullOrEmpty(sSourceLogName) && sSourceLogName.ToLowerInvariant() != sLogName.ToLowerInvariant())
             {
                 EventLog.DeleteEventSource(sLogName);
             }
@@ -356,28 +356,28 @@ namespace EventLogSetup
         /// "%windir%\\EventSource.xml" by default.  Then create new event sources
         /// with the contents and delete the file.
         /// </summary>
-        public static int ReadEventSource(string sxmlFile)
+        public static int ReadEventSource(string sXmlFile)
         {
             int iRetVal = 0;
             string sLogName = null;
             string sElement = null;
-            string sEventSource = null;
+            string sXmlFilePath = null;
 
-            if (null == sxmlFile)
+            if (null == sXmlFile)
             {
                 string sWindir = Environment.GetEnvironmentVariable("windir");
-                sEventSource = sWindir + @"\EventSource.xml";
+                sXmlFilePath = sWindir + @"\EventSource.xml";
             }
             else
             {
-                sEventSource = sxmlFile;
+                sXmlFilePath = sXmlFile;
             }
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(sEventSource);
+            xmlDoc.Load(sXmlFilePath);
 
-            XmlTextReader reader = new XmlTextReader(sEventSource);
+            XmlTextReader reader = new XmlTextReader(sXmlFilePath);
             reader.DtdProcessing = DtdProcessing.Ignore;
             while (reader.Read())
             {
@@ -407,7 +407,7 @@ namespace EventLogSetup
 
             reader.Close();
 
-            File.Delete(sEventSource);
+            File.Delete(sXmlFilePath);
 
             return iRetVal;
         }

@@ -157,7 +157,7 @@ namespace EventLogSetup
 
         private bool HandleMaxFileSize()
         {
-            bool iFileSplit = false;
+            bool bFileSplit = false;
 
             try
             {
@@ -235,7 +235,7 @@ namespace EventLogSetup
                         File.Copy(m_sLogFilePath, sNewLogFilePath, true);
                         File.Delete(m_sLogFilePath);
 
-                        iFileSplit = true;
+                        bFileSplit = true;
                     }
                 }
             }
@@ -244,7 +244,7 @@ namespace EventLogSetup
                 ;
             }
 
-            return iFileSplit;
+            return bFileSplit;
         }
 
         private void GetMaxFileSize(ref int iMaxFileSize)
